@@ -165,7 +165,7 @@ namespace LC3AWSAccess
                     Trace.WriteLine("Exit Polling SQS thread!!");
                 }, 
                 mTokenSourcePollingSQSTask.Token 
-            );
+            ).Unwrap();
         }
 
 

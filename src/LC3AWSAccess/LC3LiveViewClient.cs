@@ -1,0 +1,6 @@
+namespace LC3AWSAccess
+{
+    class LC3LiveViewClient
+    {
+    }
+}
