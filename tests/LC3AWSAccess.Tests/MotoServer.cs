@@ -26,8 +26,6 @@ namespace LC3AWSAccess.Tests
                 RedirectStandardError = true
             };
             mProcess = Process.Start(startInfo);
-            mProcess.OutputDataReceived += (sender, e) => { };
-            mProcess.ErrorDataReceived += (sender, e) => { };
             mProcess.BeginOutputReadLine();
             mProcess.BeginErrorReadLine();
 

@@ -1,6 +1,5 @@
 using System;
 using System.Text.RegularExpressions;
-using LC3AWSAccess;
 using Xunit;
 
 namespace LC3AWSAccess.Tests
