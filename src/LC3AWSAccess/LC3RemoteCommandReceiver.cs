@@ -6,6 +6,7 @@ using Amazon.SQS.Model;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Json;
@@ -50,6 +51,7 @@ namespace LC3AWSAccess
                     // Keep Polling until Cancelled
                     while ( mTokenSourcePollingSQSTask.IsCancellationRequested == false )
                     {
+                        AmazonSQSClient sqsClient = null;
                         // Any error other than cancellation lands in the catch below, and the
                         // outer loop then builds new credentials and a new client and retries at
                         // once, with no delay.
@@ -59,7 +61,7 @@ namespace LC3AWSAccess
                             CognitoAWSCredentials credentials = new CognitoAWSCredentials(LC3ApiClient.POOL_ID, Amazon.RegionEndpoint.APNortheast1);
 
                             // Instantiate a client
-                            AmazonSQSClient sqsClient = new AmazonSQSClient(credentials, Amazon.RegionEndpoint.APNortheast1);
+                            sqsClient = new AmazonSQSClient(credentials, Amazon.RegionEndpoint.APNortheast1);
 
                             // Create or Look Up Queue 
                             CreateQueueRequest request = new CreateQueueRequest { QueueName = queueName };
@@ -111,9 +113,9 @@ namespace LC3AWSAccess
                                             DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(LC3RemoteCommand));
                                             LC3RemoteCommand command = (LC3RemoteCommand)serializer.ReadObject(jsonStream);
 
-                                            // The result is compared with DateTime.UtcNow, so
-                                            // request_time is expected to be UTC.
-                                            DateTime requestTime = DateTime.Parse(command.request_time);
+                                            // The result is compared with DateTime.UtcNow: a time
+                                            // with a zone is turned into UTC, one without is taken as UTC.
+                                            DateTime requestTime = DateTime.Parse(command.request_time, null, DateTimeStyles.AdjustToUniversal);
                                             // Worked case: a request at 10:00:00 checked at
                                             // 10:05:00 is 300 s old and is dropped. At 10:04:59 it
                                             // is still accepted.
@@ -159,6 +161,10 @@ namespace LC3AWSAccess
                         catch (Exception ex)
                         {
                             Trace.WriteLine(ex.Message);
+                        }
+                        finally
+                        {
+                            sqsClient?.Dispose();
                         }
                     }
 

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Linq;
 using System.Threading;
 using Amazon.SQS;
 using Amazon.SQS.Model;
@@ -56,11 +57,15 @@ namespace LC3AWSAccess.Tests
             RecordingTraceListener trace = new RecordingTraceListener();
             QueueSynchronizationContext context = new QueueSynchronizationContext();
             SynchronizationContext callersContext = SynchronizationContext.Current;
+            string callersTimeZone = Environment.GetEnvironmentVariable("TZ");
             LC3RemoteCommandReceiver receiver = new LC3RemoteCommandReceiver();
             List<LC3RemoteCommand> received = new List<LC3RemoteCommand>();
             receiver.OnRecvRemoteCommand += (sender, command) => received.Add(command);
             Trace.Listeners.Add(trace);
             SynchronizationContext.SetSynchronizationContext(context);
+            // A machine west of UTC, where a request_time read as local time looks hours old.
+            Environment.SetEnvironmentVariable("TZ", "America/New_York");
+            TimeZoneInfo.ClearCachedData();
             try
             {
                 receiver.Start(queueName);
@@ -71,11 +76,11 @@ namespace LC3AWSAccess.Tests
                 Func<int, string> secondsAgo = seconds => now.AddSeconds(-seconds).ToString("s");
                 foreach (string body in new[]
                 {
-                    "{\"action\":\"start_liveview\",\"camera_no\":2,\"app_id\":\"app-1\",\"request_time\":\"" + secondsAgo(0) + "\"," +
+                    "{\"action\":\"start_liveview\",\"camera_no\":2,\"app_id\":\"app-1\",\"request_time\":\"" + secondsAgo(0) + "Z\"," +
                         "\"action_param_start_liveview\":{\"view_size_w\":640,\"view_size_h\":480,\"liveview_time_ms\":10000}}",
                     "{\"action\":\"send_data\",\"camera_no\":2,\"request_time\":\"" + secondsAgo(0) + "\"," +
                         "\"action_param_send_data\":{\"id\":\"d-1\",\"type\":\"sound\"}}",
-                    "{\"action\":\"stop_rec\",\"camera_no\":2,\"request_time\":\"" + secondsAgo(301) + "\"}",
+                    "{\"action\":\"stop_rec\",\"camera_no\":2,\"request_time\":\"" + secondsAgo(301) + "Z\"}",
                     "{\"action\":\"stop_liveview\",\"camera_no\":2,\"request_time\":\"" + secondsAgo(60) + "\"}",
                     "not json"
                 })
@@ -108,15 +113,21 @@ namespace LC3AWSAccess.Tests
                 Assert.Equal(LC3RemoteCommand.ACTION_TYPE.SEND_DATA, received[1].ActionType);
                 Assert.Equal(LC3RemoteCommandActionParamSendData.DATA_TYPE.SOUND, received[1].action_param_send_data.DataType);
 
+                // A second Start, made while the first loop waits in a long poll, ends that loop before it returns.
+                receiver.Start(queueName);
+                Assert.Single(trace.Lines, line => line == "Exit Polling SQS thread!!");
+
                 receiver.Stop();
 
                 Assert.False(receiver.IsRunning());
-                Assert.Contains("Exit Polling SQS thread!!", trace.Lines);
+                Assert.Equal(2, trace.Lines.Count(line => line == "Exit Polling SQS thread!!"));
             }
             finally
             {
                 receiver.Stop();
                 SynchronizationContext.SetSynchronizationContext(callersContext);
+                Environment.SetEnvironmentVariable("TZ", callersTimeZone);
+                TimeZoneInfo.ClearCachedData();
                 Trace.Listeners.Remove(trace);
             }
         }
