@@ -42,7 +42,7 @@ namespace LC3AWSAccess
 
             // Ordering floor shared by all retries of the loop below. It starts far in the past,
             // so the first command with a recent time always passes the ordering check.
-            DateTime prevRequiestTime = new DateTime(2000, 1, 1, 0, 0, 0);
+            DateTime prevRequestTime = new DateTime(2000, 1, 1, 0, 0, 0);
 
             mPollingSQSTask = Task.Factory.StartNew
             ( 
@@ -57,7 +57,7 @@ namespace LC3AWSAccess
                         // once, with no delay.
                         try
                         {
-                            // Initialize the Amazon Cognito credentials, RegiontEndopint
+                            // Initialize the Amazon Cognito credentials, RegionEndpoint
                             CognitoAWSCredentials credentials = new CognitoAWSCredentials(LC3ApiClient.POOL_ID, Amazon.RegionEndpoint.APNortheast1);
 
                             // Instantiate a client
@@ -71,7 +71,7 @@ namespace LC3AWSAccess
                             string queueUrl = response.QueueUrl;
 
                             // ReceiveMessageRequest
-                            ReceiveMessageRequest receiveMssageRequest = new ReceiveMessageRequest
+                            ReceiveMessageRequest receiveMessageRequest = new ReceiveMessageRequest
                             {
                                 QueueUrl = queueUrl,
                                 MaxNumberOfMessages = 10,
@@ -93,7 +93,7 @@ namespace LC3AWSAccess
                                 // The receive is given an unrelated token, so cancelling does not
                                 // cut a long poll short. Stop may block until this call returns,
                                 // up to about 20 s.
-                                ReceiveMessageResponse receiveMessageResponse = await sqsClient.ReceiveMessageAsync(receiveMssageRequest,
+                                ReceiveMessageResponse receiveMessageResponse = await sqsClient.ReceiveMessageAsync(receiveMessageRequest,
                                     new CancellationToken());
                                 Trace.WriteLine("★★★★★★★★ SQS Polling finished! ★★★★★★★★");
 
@@ -123,7 +123,7 @@ namespace LC3AWSAccess
                                             {
                                                 Trace.WriteLine("This commmand was sent before more than 300 seconds.");
                                             }
-                                            else if (requestTime < prevRequiestTime)
+                                            else if (requestTime < prevRequestTime)
                                             {
                                                 Trace.WriteLine("This commmand was sent before the previouse commmand .");
                                             }
@@ -131,7 +131,7 @@ namespace LC3AWSAccess
                                             {
                                                 // The floor advances only for accepted commands, so
                                                 // a stale command never raises it.
-                                                prevRequiestTime = requestTime;
+                                                prevRequestTime = requestTime;
 
                                                 // Post queues the call and returns without waiting.
                                                 // Each callback captures its own command instance.
