@@ -58,10 +58,10 @@ namespace LC3AWSAccess
                         try
                         {
                             // Initialize the Amazon Cognito credentials, RegionEndpoint
-                            CognitoAWSCredentials credentials = new CognitoAWSCredentials(LC3ApiClient.POOL_ID, Amazon.RegionEndpoint.APNortheast1);
+                            CognitoAWSCredentials credentials = new CognitoAWSCredentials(LC3ApiClient.POOL_ID, RegionEndpoint.APNortheast1);
 
                             // Instantiate a client
-                            sqsClient = new AmazonSQSClient(credentials, Amazon.RegionEndpoint.APNortheast1);
+                            sqsClient = new AmazonSQSClient(credentials, RegionEndpoint.APNortheast1);
 
                             // Create or Look Up Queue 
                             CreateQueueRequest request = new CreateQueueRequest { QueueName = queueName };
@@ -102,7 +102,7 @@ namespace LC3AWSAccess
                                 // Every received message is deleted after handling, including
                                 // stale, out-of-order and unparseable ones, so none of them is
                                 // delivered again.
-                                foreach (Amazon.SQS.Model.Message message in receiveMessageResponse.Messages)
+                                foreach (Message message in receiveMessageResponse.Messages)
                                 {
                                     Trace.WriteLine(message.Body);
 
